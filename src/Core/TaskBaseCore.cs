@@ -306,7 +306,7 @@ namespace SyneZo.TaskBase.Core
                     _isTaskCompleted = true;
                     // An OperationCanceledException that the job throws on its own also ends here
                     // as Cancelled.
-                    await OnTaskCanceled();
+                    await OnTaskCanceled(ex);
                     // Stopped after the hook, so the reported elapsed time includes it.
                     StopWatch();
                     response = new TaskResponse<T>(new CanceledException($"任务{_taskName}被取消"),
