@@ -244,7 +244,7 @@ namespace SyneZo.TaskBase.Core
         {
             // Assigned on every path that completes; only a throwing hook or listener leaves
             // without a response.
-            TaskResponse<T>? response = null!;
+            TaskResponse<T>? response = null;
             //线程进入互斥区
             lock (_stateLock)
             {
