@@ -2,7 +2,7 @@ using System;
 
 namespace SyneZo.TaskBase.Core
 {
-    public class TaskStatusChangedEventArgs : System.EventArgs
+    public class TaskStatusChangedEventArgs : EventArgs
     {
         /// <summary>
         /// -1 marks a whole-task status change; other values leave the task status unchanged.
